@@ -63,6 +63,36 @@ namespace NameFromContact
       get { return base.HostApplication as Outlook._Application; }
     }
 
+    private void AddinModule_AddinStartupComplete(object sender, EventArgs e)
+    {
+      try
+      {
+        oNS = OutlookApp.GetNamespace("MAPI");
+        ODefaultContactsFolder = oNS.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderContacts);
+        ODefaultInboxFolder = oNS.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderInbox);
+        ODefaultInboxItems = ODefaultInboxFolder.Items;
+        ODefaultInboxItems.ItemAdd += new Outlook.ItemsEvents_ItemAddEventHandler(OInboxItems_ItemAdd);
+      }
+      catch
+      {
+      }
+    }
+
+    private void AddinModule_AddinBeginShutdown(object sender, EventArgs e)
+    {
+      try
+      {
+        ODefaultInboxItems.ItemAdd -= new Outlook.ItemsEvents_ItemAddEventHandler(OInboxItems_ItemAdd);
+      }
+      catch
+      {
+      }
+      NAR(ODefaultInboxItems);
+      NAR(ODefaultInboxFolder);
+      NAR(ODefaultContactsFolder);
+      NAR(oNS);
+    }
+
     #region Helpers
     private void NAR(object o)
     {
@@ -79,6 +109,9 @@ namespace NameFromContact
             if (iTryCount > 50)
               break;
           }
+        }
+        catch
+        {
         }
         finally
         {
