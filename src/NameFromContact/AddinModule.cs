@@ -131,13 +131,13 @@ namespace NameFromContact
     private void HandleIngoingMessage(object Item)
     {
       string sAddress = "";
-      string sDN      = "";
+      string sRepresentedAddress = "";
       string sDNA     = "";
       string sDNM;
-      string sAENTRYID = "";
-      string sMENTRYID = "";
-      string sPEMAILTYPE = "SMTP";
-      string sMEMAILTYPE = "SMTP";
+      string sSenderName = "";
+      string sRepresentedName = "";
+      string sSenderAddressType = "SMTP";
+      string sRepresentedAddressType = "SMTP";
       Outlook.MailItem OMailItem = null;
 
       if (Item is Outlook.MailItem)
@@ -159,30 +159,30 @@ namespace NameFromContact
           // sender address
           try { sAddress = oPA.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x0C1F001F").ToString(); } catch { }
           // sender display name
-          try { sAENTRYID = oPA.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x0C1A001F").ToString(); } catch { }
+          try { sSenderName = oPA.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x0C1A001F").ToString(); } catch { }
           // sender address type
-          try { sPEMAILTYPE = oPA.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x0C1E001F").ToString(); } catch { }
-          if (sPEMAILTYPE != "SMTP")
+          try { sSenderAddressType = oPA.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x0C1E001F").ToString(); } catch { }
+          if (sSenderAddressType != "SMTP")
           {
             try { sAddress = oPA.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x5D01001F").ToString(); } catch { }
           }
 
           // represented sender address
-          try { sDN = oPA.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x0065001F").ToString(); } catch { }
+          try { sRepresentedAddress = oPA.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x0065001F").ToString(); } catch { }
           // represented sender display name
-          try { sMENTRYID = oPA.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x0042001F").ToString(); } catch { }
+          try { sRepresentedName = oPA.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x0042001F").ToString(); } catch { }
 
-          try { sMEMAILTYPE = oPA.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x0064001F").ToString(); } catch { }
-          if (sMEMAILTYPE != "SMTP")
+          try { sRepresentedAddressType = oPA.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x0064001F").ToString(); } catch { }
+          if (sRepresentedAddressType != "SMTP")
           {
-            try { sDN = oPA.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x5D02001F").ToString(); } catch { }
+            try { sRepresentedAddress = oPA.GetProperty("http://schemas.microsoft.com/mapi/proptag/0x5D02001F").ToString(); } catch { }
           }
-          sDNM = GetDN(sDN, sMENTRYID);
+          sDNM = GetDN(sRepresentedAddress, sRepresentedName);
 
 
-          if (string.Compare(sAddress, sDN, true) != 0)
+          if (string.Compare(sAddress, sRepresentedAddress, true) != 0)
           {
-            sDNA = GetDN(sAddress, sAENTRYID);
+            sDNA = GetDN(sAddress, sSenderName);
           }
 
           if (!string.IsNullOrEmpty(sDNA) && string.IsNullOrEmpty(sDNM))
