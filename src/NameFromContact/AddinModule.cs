@@ -113,9 +113,6 @@ namespace NameFromContact
         catch
         {
         }
-        finally
-        {
-        }
       }
     }
 
